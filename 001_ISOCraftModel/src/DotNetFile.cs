@@ -97,10 +97,14 @@ namespace ISOCraft.Model
         }
 
         /// <summary>
-        /// FileInfo.Length throws for a directory or a missing file.
+        /// A directory gives 0, as java.io.File does. FileInfo.Length throws for a missing file.
         /// </summary>
         public long Length()
         {
+            if (IsDirectory())
+            {
+                return 0;
+            }
             return new FileInfo(filepath).Length;
         }
 
@@ -109,7 +113,7 @@ namespace ISOCraft.Model
             IList<IFile> children = new List<IFile>();
             foreach (string childPath in Directory.GetFiles(filepath))
             {
-                children.Add(new DotNetFile(filepath, childPath));
+                children.Add(new DotNetFile(childPath));
             }
             foreach (string childPath in Directory.GetDirectories(filepath))
             {

@@ -73,6 +73,10 @@ namespace ISOCraft.Model
 
         private void ExtractRec(ISOFile isoFile, IFile dir)
         {
+            if (stop)
+            {
+                return;
+            }
             if (isoFile.IsDirectory)
             {
                 string dirName = isoFile.Name;
@@ -85,6 +89,10 @@ namespace ISOCraft.Model
                 IFile subdir = dir.CreateDirectory(CheckEntryName(dirName));
                 foreach (ISOFile subFiles in isoFile.Children)
                 {
+                    if (stop)
+                    {
+                        break;
+                    }
                     ExtractRec(subFiles, subdir);
                 }
             }
