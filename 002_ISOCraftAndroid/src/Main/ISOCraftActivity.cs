@@ -253,10 +253,10 @@ public class ISOCraftActivity : AppCompatActivity
         {
             switch (e)
             {
-                case ISOExtractor.ExtractorStatus.RUNNING:
+                case ISOExtractor.ExtractorStatus.EXTRACT_STARTED:
                     ShowTaskRunning(true);
                     break;
-                case ISOExtractor.ExtractorStatus.FINISH:
+                case ISOExtractor.ExtractorStatus.EXTRACT_FINISHED:
                     ShowTaskRunning(false);
                     Unbind();
 
@@ -423,13 +423,13 @@ public class ISOCraftActivity : AppCompatActivity
         {
             switch (e)
             {
-                case ISOCreator.ISOStatus.NEW_ISO:
+                case ISOCreator.ISOStatus.IMPORT_STARTED:
                     // Reset progress bars.
                     ShowTaskRunning(true);
                     break;
                 // After an import finishes, the size and the file list are recomputed and the
                 // service is unbound.
-                case ISOCreator.ISOStatus.NEW_ISO_PROCESSED:
+                case ISOCreator.ISOStatus.IMPORT_FINISHED:
                     // Update UI.
                     initSize = false;
                     UpdateIsoSize();
@@ -438,21 +438,21 @@ public class ISOCraftActivity : AppCompatActivity
                     ShowTaskRunning(false);
                     Unbind();
                     break;
-                case ISOCreator.ISOStatus.NEW_ISO_WRITING:
+                case ISOCreator.ISOStatus.STAGING_STARTED:
                     // Show activity indicator.
                     ShowTaskRunning(true);
                     break;
-                case ISOCreator.ISOStatus.NEW_ISO_WRITTEN:
+                case ISOCreator.ISOStatus.STAGING_FINISHED:
                     // Update UI.
                     ShowTaskRunning(false);
                     Unbind();
                     break;
-                case ISOCreator.ISOStatus.EXPORT:
+                case ISOCreator.ISOStatus.EXPORT_STARTED:
                     // Prepare export.
                     ShowTaskRunning(true);
                     break;
                 // Whether the export finished or was cancelled is told apart by creator.IsStopped.
-                case ISOCreator.ISOStatus.EXPORTED:
+                case ISOCreator.ISOStatus.EXPORT_FINISHED:
                     // Update UI.
                     ShowTaskRunning(false);
 
