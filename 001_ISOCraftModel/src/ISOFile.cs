@@ -277,19 +277,23 @@ namespace ISOCraft.Model
         {
 
             //Test equals before adding, if is a newly added file and already exists rename it
-            foreach (ISOFile subfile in this.children.Values)
+            foreach (ISOFile subfile in this.Parent.children.Values)
             {
-                if (subfile.Name != null && subfile.Name.Equals(filename))
+                if (subfile != this && subfile.Name != null && subfile.Name.Equals(filename))
                 {
                     filename = RenameTo(filename);
                 }
             }
 
             // Image entries record the rename keyed by their image path, so Path, Children and
-            // export pick it up.
+            // export pick it up. Added ones are keyed by name among their parent's children.
             if (this.ActionType == ActionTypes.Existing)
             {
                 this.Disk.Rename(this.IsoFilePath, filename);
+            }
+            else if (this.Parent.children.Remove(this.Name))
+            {
+                this.Parent.children[filename] = this;
             }
             this.Name = filename;
         }

@@ -23,6 +23,19 @@ namespace Android.StandIn
     {
         internal static Device Current { get; private set; }
 
+        /// <summary>
+        /// Work that a device's UI thread started, directly or through other work, and that is
+        /// running now: its execution context flows into each thread-pool item and task.
+        /// </summary>
+        private static int working;
+        private static readonly AsyncLocal<Device> owner = new AsyncLocal<Device>(change =>
+        {
+            if (change.ThreadContextChanged)
+            {
+                Interlocked.Add(ref working, (change.CurrentValue != null ? 1 : 0) - (change.PreviousValue != null ? 1 : 0));
+            }
+        });
+
         internal Assembly App { get; }
         internal string DataDir { get; }
 
@@ -42,7 +55,12 @@ namespace Android.StandIn
             App = app;
             DataDir = dataDir;
             Current = this;
+            owner.Value = this;
             Application.Context = new Context();
+            // As on a phone, the app's background work starts at once rather than after the
+            // thread pool has grown.
+            ThreadPool.GetMinThreads(out int workers, out int ports);
+            ThreadPool.SetMinThreads(Math.Max(workers, 32), ports);
         }
 
         public bool Ended => activities.Count == 0;
@@ -237,19 +255,14 @@ namespace Android.StandIn
         }
 
         /// <summary>
-        /// Runs the UI thread's queue until it stays empty and no thread-pool thread but the
-        /// caller's has work, for 100 ms in a row (at most a minute).
+        /// Runs the UI thread's queue until it stays empty and no background work runs, for 100 ms
+        /// in a row.
         /// </summary>
         private void Wait()
         {
-            int own = Thread.CurrentThread.IsThreadPoolThread ? 1 : 0;
-            DateTime end = DateTime.Now.AddMinutes(1);
-            for (int idle = 0; idle < 5 && DateTime.Now < end;)
+            for (int idle = 0; idle < 5;)
             {
-                bool ran = Drain();
-                ThreadPool.GetAvailableThreads(out int available, out _);
-                ThreadPool.GetMaxThreads(out int max, out _);
-                idle = ran || max - available > own || ThreadPool.PendingWorkItemCount > 0 ? 0 : idle + 1;
+                idle = Drain() || Volatile.Read(ref working) > 0 ? 0 : idle + 1;
                 Thread.Sleep(20);
             }
         }

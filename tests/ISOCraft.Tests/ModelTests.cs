@@ -182,7 +182,7 @@ namespace ISOCraft.Tests
         }
 
         [Fact]
-        public void AddingANameThatIsTakenAppendsOne()
+        public void AddingOrRenamingToANameThatIsTakenAppendsOne()
         {
             ISODisk disk = new ISODisk();
             disk.RootDir.Add(new ISOFile(new DotNetFile(Write("a/a.txt", "1"))));
@@ -191,6 +191,13 @@ namespace ISOCraft.Tests
             disk.RootDir.Add(new ISOFile(null, "README", true));
 
             Assert.Equal("README,README1,a.txt,a1.txt", Names(disk.RootDir));
+
+            // Renaming an added entry onto a sibling's name does the same, and the renamed entry
+            // can still be removed.
+            Child(disk.RootDir, "README1").Rename("a.txt");
+            Assert.Equal("README,a.txt,a1.txt,a11.txt", Names(disk.RootDir));
+            disk.RootDir.Delete(Child(disk.RootDir, "a11.txt"));
+            Assert.Equal("README,a.txt,a1.txt", Names(disk.RootDir));
         }
 
         [Fact]
