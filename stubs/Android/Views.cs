@@ -28,10 +28,8 @@ namespace Android.Views
 
         public View(Context context)
         {
-            Context = context;
         }
 
-        public Context Context { get; }
         public int Id { get; set; }
         public ViewStates Visibility { get; set; }
         public Java.Lang.Object Tag { get; set; }
@@ -210,8 +208,6 @@ namespace Android.Views
     public enum ShowAsAction
     {
         Never = 0,
-        IfRoom = 1,
-        Always = 2,
     }
 
     public interface IMenu

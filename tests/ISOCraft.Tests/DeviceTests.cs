@@ -166,6 +166,8 @@ namespace ISOCraft.Tests
         {
             Write("in/a.txt", "alpha");
             Directory.CreateDirectory(P("out"));
+            // A file left from an earlier save is emptied, not written over in part.
+            File.WriteAllBytes(P("out/disk.dat"), new byte[4000000]);
             Start();
             Assert.Contains("toast: Add files before saving the image", Run("menu Save"));
             Run("menu Add files", "press Files", $"pick {P("in/a.txt")}", "wait");
@@ -175,6 +177,7 @@ namespace ISOCraft.Tests
             Assert.Contains("toast: Done", screen);
             Assert.Contains("1. txt  a.txt  5.00 B", screen);
             Assert.Equal(new[] { "Mixed Case.iso" }, Files("out"));
+            Assert.True(new FileInfo(P("out/Mixed Case.iso")).Length < 4000000);
 
             // Saved back over its own file: Yes replaces it, and the rows are read from it.
             Write("in/b.txt", "bravo!");
