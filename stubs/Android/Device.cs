@@ -255,14 +255,14 @@ namespace Android.StandIn
         }
 
         /// <summary>
-        /// Runs the UI thread's queue until it stays empty and no background work runs, for 100 ms
-        /// in a row.
+        /// Runs the UI thread's queue until it stays empty and no background work runs or waits to
+        /// run, for 100 ms in a row.
         /// </summary>
         private void Wait()
         {
             for (int idle = 0; idle < 5;)
             {
-                idle = Drain() || Volatile.Read(ref working) > 0 ? 0 : idle + 1;
+                idle = Drain() || Volatile.Read(ref working) > 0 || ThreadPool.PendingWorkItemCount > 0 ? 0 : idle + 1;
                 Thread.Sleep(20);
             }
         }

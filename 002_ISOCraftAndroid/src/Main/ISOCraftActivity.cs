@@ -1143,6 +1143,8 @@ public class ISOCraftActivity : AppCompatActivity
 
                     previousSize = totalSize;
                 });
+                // GetISOSize gives 0 for a cancelled count, which must not replace the newer one.
+                ct.ThrowIfCancellationRequested();
                 // This marks the count as complete so later UpdateIsoSize calls return at once
                 // until initSize is reset to false.
                 tokenSource = null;
