@@ -41,7 +41,7 @@ namespace Android.Content.Res
 
         internal static int Value(string kind, string name)
         {
-            return (int)Kind(kind).GetField(name).GetRawConstantValue();
+            return (int)(Kind(kind).GetField(name)?.GetRawConstantValue() ?? throw new NotFoundException($"{kind} {name}"));
         }
 
         /// <summary>
