@@ -158,6 +158,8 @@ namespace ISOCraft.Tests
             Assert.Contains("context menu: Docs1 Rename | Remove | Extract", Run("hold 2"));
             Assert.Contains("1. Docs\n2. Music\n", Run("menu Rename", "type Music", "press OK", "wait"));
             Assert.Contains("1. Music\n" + AD, Run("hold 1", "menu Remove", "wait"));
+            Write("in/a.txt", "alpha");
+            Assert.Contains("iso_size_value: 5.00 B\n", Run("menu Add files", "press Files", $"pick {P("in/a.txt")}", "wait"));
             Assert.Equal("== ISOCraft ==\npath_text: ROOT:\\\n" + AD, Run("menu Remove all", "wait"));
         }
 
@@ -193,6 +195,40 @@ namespace ISOCraft.Tests
 
             Run("menu Save", $"pick {P("out")}", "press OK", "press Rename", "wait");
             Assert.Equal(new[] { "Mixed Case (1).iso", "Mixed Case.iso" }, Files("out"));
+
+            // Saved over another file: Yes replaces that file, and the opened one stays.
+            Write("in/c.txt", "charlie");
+            Run("menu Add files", "press Files", $"pick {P("in/c.txt")}", "wait", "menu Save", $"pick {P("out")}");
+            screen = Run("type Mixed Case", "press OK", "press Yes", "wait");
+            Assert.Contains("3. txt  c.txt  7.00 B", screen);
+            Assert.Equal(new[] { "Mixed Case (1).iso", "Mixed Case.iso" }, Files("out"));
+            saved = ISODisk.Open(new DotNetFile(P("out/Mixed Case.iso")), true);
+            Assert.Equal(new[] { "a.txt", "b.txt", "c.txt" }, saved.RootDir.Children.Select(c => c.Name).Order());
+            saved.Close();
+        }
+
+        [Fact]
+        public void CancelledSaveKeepsTheOpenImageAndItsFile()
+        {
+            string image = MakeImage("keep.iso");
+            byte[] before = File.ReadAllBytes(image);
+            using (FileStream big = File.Create(P("big.bin")))
+            {
+                big.SetLength(3L << 30);
+            }
+            Start();
+            Run("menu Open", $"pick {image}", "wait", "menu Add files", "press Files", $"pick {P("big.bin")}", "wait");
+            string screen = Run("menu Save", $"pick {tmp}", "press OK", "press Yes");
+            for (DateTime end = DateTime.Now.AddSeconds(30); !screen.Contains("status_text: Exporting") && DateTime.Now < end;)
+            {
+                screen = Run("screen");
+            }
+            Assert.Contains("status_text: Exporting", screen);
+            screen = Run("click cancel_button", "wait");
+            Assert.Contains("toast: Cancelled", screen);
+            Assert.Contains("1. dir  1 items", screen);
+            Assert.Contains("3. bin  big.bin  3.00 GB", screen);
+            Assert.Equal(before, File.ReadAllBytes(image));
         }
 
         [Fact]

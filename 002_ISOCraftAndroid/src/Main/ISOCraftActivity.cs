@@ -461,6 +461,10 @@ public class ISOCraftActivity : AppCompatActivity
                         RunOnUiThread(new Runnable(() => {
                             Toast.MakeText(this, GetString(Resource.String.export_finish_notification), ToastLength.Short).Show();
                         }));
+                        // The written file is renamed before it is reopened with OnOpenISO, so the
+                        // view shows the saved image.
+                        RenameFile();
+                        OnOpenISO(creator.androidFile);
                     }
                     else
                     {
@@ -468,10 +472,6 @@ public class ISOCraftActivity : AppCompatActivity
                             Toast.MakeText(this, GetString(Resource.String.task_canceled_notification), ToastLength.Short).Show();
                         }));
                     }
-                    // The written file is renamed before it is reopened with OnOpenISO, so the
-                    // view shows the saved image.
-                    RenameFile();
-                    OnOpenISO(creator.androidFile);
                     Unbind();
                     break;
             }
@@ -506,20 +506,20 @@ public class ISOCraftActivity : AppCompatActivity
 
     /// <summary>
     /// The creator writes to "disk.dat" in the output folder, which is then renamed to the chosen
-    /// filename. When the user chose to overwrite, the open disk's backing file is closed and
-    /// deleted before the rename.
+    /// filename. When the user chose to overwrite, the open disk is closed and the file under the
+    /// chosen filename is deleted before the rename.
     /// </summary>
     void RenameFile()
     {
-        //If an ISO is overwriting the existing file, delete the original and transplant the disk.dat.
-        if (overwrite && disk.Exists)
+        //If an ISO is overwriting an existing file, delete that file and transplant the disk.dat.
+        if (overwrite)
         {
-            IFile diskFile = disk.GetDiskFile();
+            IFile existingFile = creator.OutputDir.GetChild(disk.Filename);
 
-            //disk is disposed & disk.dat cannot be deleted.
+            //disk may be reading that file & it cannot be deleted while open.
             disk.Close();
 
-            diskFile.Delete();
+            existingFile.Delete();
         }
 
         creator.androidFile.RenameTo(disk.Filename);
@@ -780,6 +780,9 @@ public class ISOCraftActivity : AppCompatActivity
             CurrDir.Delete(file);
 
         DisplayFiles(CurrDir.Children);
+
+        initSize = false;
+        UpdateIsoSize();
     }
 
     // Exit.
