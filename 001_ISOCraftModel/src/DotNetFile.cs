@@ -163,7 +163,7 @@ namespace ISOCraft.Model
         /// </summary>
         public bool RenameTo(string newFilename)
         {
-            string destination = GetParent().GetPath() + Path.DirectorySeparatorChar + newFilename;
+            string destination = Path.Combine(GetParent().GetPath(), newFilename);
             if (IsDirectory())
             {
                 Directory.Move(filepath, destination);

@@ -2,6 +2,7 @@ using DiscUtils.Iso9660;
 using DiscUtils.Streams;
 using ISOCraft.Model;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -31,6 +32,10 @@ namespace ISOCraft.Model
         /// be called from another thread while an import or export loop polls it.
         /// </summary>
         private volatile bool stop = true;
+        /// <summary>
+        /// Closed after Build, since a stream is closed by its callback only once fully read.
+        /// </summary>
+        private List<Stream> stagedStreams = new List<Stream>();
 
         public ISODisk Disk { get; private set; }
 
@@ -202,9 +207,10 @@ namespace ISOCraft.Model
 
                 outputISO.Flush();
 
-                //Delete file as it wasnt successfully created
+                //Delete file as it wasnt successfully created, once it is no longer open
                 if (this.stop)
                 {
+                    outputISO.Close();
                     androidFile.Delete();
                 }
             }
@@ -230,6 +236,11 @@ namespace ISOCraft.Model
                 {
                     bootStream.Close();
                 }
+                foreach (Stream stagedStream in stagedStreams)
+                {
+                    stagedStream.Close();
+                }
+                stagedStreams.Clear();
             }
         }
 
@@ -239,8 +250,8 @@ namespace ISOCraft.Model
         }
 
         /// <summary>
-        /// A path in FilesToRemove skips the entry together with its whole subtree. The root adds
-        /// no directory and passes "" down, so a root-level file "a.txt" is staged as "a.txt".
+        /// An image path in FilesToRemove skips the entry together with its whole subtree. The root
+        /// adds no directory and passes "" down, so a root-level file "a.txt" is staged as "a.txt".
         /// </summary>
         private void StageFiles(CDBuilder builder, ISOFile isoFile, String currDirPath)
         {
@@ -248,7 +259,7 @@ namespace ISOCraft.Model
             {
                 return;
             }
-            if (Disk.FilesToRemove.Contains(isoFile.Path))
+            if (Disk.FilesToRemove.Contains(isoFile.IsoFilePath))
             {
                 return;
             }
@@ -313,7 +324,10 @@ namespace ISOCraft.Model
                         Length = length
                     };
 
-                    OnExportFileProgressChangeListener.Invoke(this, args);
+                    if (OnExportFileProgressChangeListener != null)
+                    {
+                        OnExportFileProgressChangeListener.Invoke(this, args);
+                    }
                     if (stop)
                     {
                         stream.Stop();
@@ -326,6 +340,7 @@ namespace ISOCraft.Model
                     }
                 });
                 builder.AddFile(fileName, inputStream);
+                stagedStreams.Add(inputStream);
                 // Counts files only, since directories are not staged as streams.
                 FilesStaged++;
             }

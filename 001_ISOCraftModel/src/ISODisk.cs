@@ -67,6 +67,7 @@ namespace ISOCraft.Model
             if (reader != null)
             {
                 this.reader.Dispose();
+                this.stream.Close();
             }
         }
 
@@ -113,13 +114,15 @@ namespace ISOCraft.Model
         public long GetISOSize(ISOFile fileInfo, CancellationToken ct, Action<long> OnSizeChanged = null)
         {
             CDReader reader = null;
+            Stream cloneStream = null;
             long totalSize = 0;
             try
             {
 
                 if (Exists)
                 {
-                    reader = new CDReader(file.Clone().GetInputStream(), useJoliet);
+                    cloneStream = file.Clone().GetInputStream();
+                    reader = new CDReader(cloneStream, useJoliet);
                 }
 
                 totalSize = GetISOSizeRec(fileInfo, ct, 0, OnSizeChanged, reader);
@@ -134,6 +137,10 @@ namespace ISOCraft.Model
             {
                 reader.Dispose();
             }
+            if (cloneStream != null)
+            {
+                cloneStream.Close();
+            }
 
             return totalSize;
         }
@@ -145,9 +152,9 @@ namespace ISOCraft.Model
         /// </summary>
         private long GetISOSizeRec(ISOFile fileInfo, CancellationToken ct, long totalSize = 0, Action<long> OnSizeChanged = null, CDReader cdReader = null)
         {
-            if (FilesToRemove.Contains(fileInfo.Path))
+            if (FilesToRemove.Contains(fileInfo.IsoFilePath))
             {
-                return 0;
+                return totalSize;
             }
             if (fileInfo.IsDirectory)
             {

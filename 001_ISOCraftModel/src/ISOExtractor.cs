@@ -58,7 +58,7 @@ namespace ISOCraft.Model
 
             FilesExtracted = 0;
             // Disk.GetFiles counts files only, so directories add nothing to this total.
-            FilesToExtract += Disk.GetFiles(isoFile); 
+            FilesToExtract = Disk.GetFiles(isoFile); 
             
             ExtractRec(isoFile, dir);
 
@@ -101,12 +101,12 @@ namespace ISOCraft.Model
                 // A name ending in a dot loses that dot, so "FILE." is written as "FILE".
                 string filename = isoFile.GetFormattedName();
                 IFile outputFile = dir.CreateFile(CheckEntryName(filename));
-                Stream inputStream = isoFile.GetInputStream();
-                Stream os = outputFile.GetOutputStream();
+                using Stream inputStream = isoFile.GetInputStream();
+                using Stream os = outputFile.GetOutputStream();
                 byte[] buffer = new byte[READ_BUFFER_SIZE];
                 int length;
                 long position = 0;
-                while ((length = inputStream.Read(buffer, 0, buffer.Length)) > 0)
+                while (!stop && (length = inputStream.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     os.Write(buffer, 0, length);
                     position += length;
@@ -116,7 +116,10 @@ namespace ISOCraft.Model
                         Position = position,
                         Length = inputStream.Length,
                     };
-                    OnExtractFileProgressChangeListener.Invoke(this, args);
+                    if (OnExtractFileProgressChangeListener != null)
+                    {
+                        OnExtractFileProgressChangeListener.Invoke(this, args);
+                    }
                 }
                 os.Flush();
                 os.Close();

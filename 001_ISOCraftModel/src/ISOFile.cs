@@ -158,7 +158,8 @@ namespace ISOCraft.Model
 
         /// <summary>
         /// Name clashes are checked only against added children, and the newcomer is renamed as
-        /// RenameTo does. An image entry of the same name is then hidden by it in Children.
+        /// RenameTo does until its name is free. An image entry of the same name is then hidden by
+        /// it in Children.
         /// </summary>
         public void Add(ISOFile child)
         {
@@ -166,12 +167,9 @@ namespace ISOCraft.Model
             child.Disk = this.Disk;
 
             //Test equals before adding, if is a newly added file and already exists rename it
-            foreach (ISOFile subfile in this.children.Values)
+            while (child.Name != null && this.children.ContainsKey(child.Name))
             {
-                if (subfile.Name != null && subfile.Name.Equals(child.Name))
-                {
-                    child.Name = RenameTo(child.Name);
-                }
+                child.Name = RenameTo(child.Name);
             }
 
             if (child.Name == null)
@@ -258,7 +256,8 @@ namespace ISOCraft.Model
 
         /// <summary>
         /// Image entries are only marked for removal and vanish from Children and from the next
-        /// image. Added ones are dropped at once.
+        /// image. Added ones are dropped at once, and an image directory that was turned New is
+        /// marked too.
         /// </summary>
         public void Delete(ISOFile file)
         {
@@ -269,6 +268,10 @@ namespace ISOCraft.Model
             else
             {
                 children.Remove(file.Name);
+                if (file.IsoFilePath != null)
+                {
+                    this.Disk.Remove(file.IsoFilePath);
+                }
             }
         }
 
@@ -277,12 +280,9 @@ namespace ISOCraft.Model
         {
 
             //Test equals before adding, if is a newly added file and already exists rename it
-            foreach (ISOFile subfile in this.Parent.children.Values)
+            while (this.Parent.children.ContainsKey(filename) && this.Parent.children[filename] != this)
             {
-                if (subfile != this && subfile.Name != null && subfile.Name.Equals(filename))
-                {
-                    filename = RenameTo(filename);
-                }
+                filename = RenameTo(filename);
             }
 
             // Image entries record the rename keyed by their image path, so Path, Children and
@@ -303,11 +303,19 @@ namespace ISOCraft.Model
             return this.Path;
         }
 
+        /// <summary>
+        /// An image directory turned New by Add reads its time from the image. A directory created
+        /// by name only has no source and gives the current time.
+        /// </summary>
         public long LastModified()
         {
-            if (ActionType == ActionTypes.Existing)
+            if (ActionType == ActionTypes.Existing || this.IsoFilePath != null)
             {
                 return Disk.GetFileLastModified(this.IsoFilePath);
+            }
+            else if (this.file == null)
+            {
+                return DateTimeOffset.Now.ToUnixTimeMilliseconds();
             }
             else
             {

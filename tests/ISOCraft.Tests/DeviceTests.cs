@@ -153,11 +153,11 @@ namespace ISOCraft.Tests
         {
             Start();
             Assert.Contains("dialog: Folder name\ntext field: New Folder", Run("menu New folder"));
-            Assert.Contains("1. Docs", Run("type Docs", "press OK", "wait"));
-            Assert.Contains("1. Docs\n2. Docs1", Run("menu New folder", "type Docs", "press OK", "wait"));
+            Assert.Contains("1. Docs  0 items  ", Run("type Docs", "press OK", "wait"));
+            Assert.Contains("\n2. Docs1  0 items  ", Run("menu New folder", "type Docs", "press OK", "wait"));
             Assert.Contains("context menu: Docs1 Rename | Remove | Extract", Run("hold 2"));
-            Assert.Contains("1. Docs\n2. Music\n", Run("menu Rename", "type Music", "press OK", "wait"));
-            Assert.Contains("1. Music\n" + AD, Run("hold 1", "menu Remove", "wait"));
+            Assert.Contains("\n2. Music  0 items  ", Run("menu Rename", "type Music", "press OK", "wait"));
+            Assert.Matches("\n1\\. Music  0 items  [^\n]+\n" + AD + "$", Run("hold 1", "menu Remove", "wait"));
             Write("in/a.txt", "alpha");
             Assert.Contains("iso_size_value: 5.00 B\n", Run("menu Add files", "press Files", $"pick {P("in/a.txt")}", "wait"));
             Assert.Equal("== ISOCraft ==\npath_text: ROOT:\\\n" + AD, Run("menu Remove all", "wait"));

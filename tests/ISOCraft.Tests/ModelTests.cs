@@ -52,7 +52,6 @@ namespace ISOCraft.Tests
             creator.OutputDir.MkDir();
             // The app names the volume before it saves.
             disk.VolumeLabel ??= "DISK";
-            creator.OnExportFileProgressChangeListener += (s, e) => { };
             setup?.Invoke(creator);
             creator.ExportImage(joliet);
             return File.Exists(Path.Combine(tmp, "out", name)) ? ISODisk.Open(creator.androidFile, joliet) : null;
@@ -126,24 +125,35 @@ namespace ISOCraft.Tests
         [Fact]
         public void EditsOfAnOpenedImageShowInTheNextImage()
         {
-            ISODisk opened = Export(NewDiskWithTree(), "first.iso", true);
+            ISODisk disk = NewDiskWithTree();
+            disk.RootDir.Add(new ISOFile(new DotNetFile(Write("old.txt", "old"))));
+            ISODisk opened = Export(disk, "first.iso", true);
             ISOFile src = Child(opened.RootDir, "src");
             long fullSize = opened.GetISOSize(opened.RootDir, CancellationToken.None);
-            Assert.Equal(5 + 7 + 2 + 3, fullSize);
+            Assert.Equal(5 + 7 + 2 + 3 + 3, fullSize);
 
             Child(src, "a.txt").Rename("renamed.txt");
+            // The name of a removed entry can be taken by a rename.
             opened.RootDir.Delete(Child(opened.RootDir, "top.txt"));
+            Child(opened.RootDir, "old.txt").Rename("top.txt");
             opened.RootDir.Add(new ISOFile(null, "NewDir", true));
+            // An image folder that received a file stays removed, and lists and dates it.
+            ISOFile deep = Child(Child(src, "Docs"), "Deep");
+            deep.Add(new ISOFile(new DotNetFile(Write("extra.txt", "extra"))));
+            Assert.Equal(Child(Child(src, "Docs"), "Read Me.txt").LastModified() / 60000, deep.LastModified() / 60000);
+            Assert.Equal("Deep,Read Me.txt", Names(Child(src, "Docs")));
+            src.Delete(Child(src, "Docs"));
 
-            Assert.Equal(fullSize - 3, opened.GetISOSize(opened.RootDir, CancellationToken.None));
-            Assert.Equal("NewDir,src", Names(opened.RootDir));
-            Assert.Equal("Docs,renamed.txt", Names(Child(opened.RootDir, "src")));
+            Assert.Equal(5 + 3, opened.GetISOSize(opened.RootDir, CancellationToken.None));
+            Assert.Equal("NewDir,src,top.txt", Names(opened.RootDir));
+            Assert.Equal("renamed.txt", Names(Child(opened.RootDir, "src")));
 
             ISODisk second = Export(opened, "second.iso", true);
-            Assert.Equal("NewDir,src", Names(second.RootDir));
+            Assert.Equal("NewDir,src,top.txt", Names(second.RootDir));
+            Assert.Equal("old", new StreamReader(Child(second.RootDir, "top.txt").GetInputStream()).ReadToEnd());
             ISOFile renamed = Child(Child(second.RootDir, "src"), "renamed.txt");
             Assert.Equal("alpha", new StreamReader(renamed.GetInputStream()).ReadToEnd());
-            Assert.Equal("Deep,Read Me.txt", Names(Child(Child(second.RootDir, "src"), "Docs")));
+            Assert.Equal("renamed.txt", Names(Child(second.RootDir, "src")));
             second.Close();
             opened.Close();
         }
@@ -157,7 +167,6 @@ namespace ISOCraft.Tests
             ISOExtractor extractor = new ISOExtractor(plain);
             List<ISOExtractor.ExtractorStatus> statuses = new List<ISOExtractor.ExtractorStatus>();
             extractor.OnStatusChangeListener += (s, e) => statuses.Add(e);
-            extractor.OnExtractFileProgressChangeListener += (s, e) => { };
 
             extractor.Extract(plain.RootDir, new DotNetFile(target));
 
@@ -169,7 +178,6 @@ namespace ISOCraft.Tests
             string one = Path.Combine(tmp, "one");
             Directory.CreateDirectory(one);
             extractor = new ISOExtractor(plain);
-            extractor.OnExtractFileProgressChangeListener += (s, e) => { };
             extractor.Extract(Child(Child(plain.RootDir, "SRC"), "DOCS"), new DotNetFile(one));
             Assert.Equal(new[] { "DEEP" }, Directory.GetDirectories(Path.Combine(one, "DOCS")).Select(Path.GetFileName));
             Assert.Equal("read me", File.ReadAllText(Path.Combine(one, "DOCS", "READ_ME.TXT")));
@@ -198,6 +206,14 @@ namespace ISOCraft.Tests
             Assert.Equal("README,a.txt,a1.txt,a11.txt", Names(disk.RootDir));
             disk.RootDir.Delete(Child(disk.RootDir, "a11.txt"));
             Assert.Equal("README,a.txt,a1.txt", Names(disk.RootDir));
+
+            // The new name is checked again, whichever sibling it first clashed with.
+            ISODisk other = new ISODisk();
+            other.RootDir.Add(new ISOFile(null, "b1", true));
+            other.RootDir.Add(new ISOFile(null, "b", true));
+            other.RootDir.Add(new ISOFile(null, "c", true));
+            Child(other.RootDir, "c").Rename("b");
+            Assert.Equal("b,b1,b11", Names(other.RootDir));
         }
 
         [Fact]
