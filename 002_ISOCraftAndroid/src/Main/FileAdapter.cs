@@ -36,7 +36,10 @@ namespace ISOCraft.Android.Main
         private Func<int, bool> itemClicked;
         private Activity activity;
         private int lastPositionPressed;
-        private int cacheSize = 0;
+        /// <summary>
+        /// Static, as the cache it measures is, so ClearCache resets it too.
+        /// </summary>
+        private static int cacheSize = 0;
         private int itemLayout = 0;
 
         /// <summary>
@@ -323,7 +326,8 @@ namespace ISOCraft.Android.Main
             cache[path] = bitmap;
             if (bitmap != null)
             {
-                cacheSize += bitmap.AllocationByteCount;
+                // Pool threads add at the same time.
+                System.Threading.Interlocked.Add(ref cacheSize, bitmap.AllocationByteCount);
             }
         }
 
@@ -352,6 +356,7 @@ namespace ISOCraft.Android.Main
 
         public static void ClearCache()
         {
+            cacheSize = 0;
             cache.Clear();
         }
 

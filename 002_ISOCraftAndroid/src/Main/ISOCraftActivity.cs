@@ -920,6 +920,10 @@ public class ISOCraftActivity : AppCompatActivity
                     if (importDir != null)
                         ISOSettings.getInstance().SetImportLastFile(importDir.Uri.ToString());
 
+                    // As for export, there is nothing to do without a folder.
+                    if (importDir == null)
+                        return;
+
                     if (connection.Bound)
                         importFiles(creator, new AndroidFile[] { new AndroidFile(importDir) });
                     else
@@ -1127,8 +1131,9 @@ public class ISOCraftActivity : AppCompatActivity
         }
 
         //Create a new cancellation token unique to this instance of size updates.
-        tokenSource = new System.Threading.CancellationTokenSource();
-        CancellationToken ct = tokenSource.Token;
+        CancellationTokenSource source = new System.Threading.CancellationTokenSource();
+        tokenSource = source;
+        CancellationToken ct = source.Token;
 
         //Create a task to start count for this instance.
         Task.Run(() =>
@@ -1149,8 +1154,8 @@ public class ISOCraftActivity : AppCompatActivity
                 // GetISOSize gives 0 for a cancelled count, which must not replace the newer one.
                 ct.ThrowIfCancellationRequested();
                 // This marks the count as complete so later UpdateIsoSize calls return at once
-                // until initSize is reset to false.
-                tokenSource = null;
+                // until initSize is reset to false. A newer count keeps its own token source.
+                Interlocked.CompareExchange(ref tokenSource, null, source);
                 initSize = true;
                 updateSize(size);
             }
@@ -1219,7 +1224,7 @@ public class ISOCraftActivity : AppCompatActivity
             else if (c1.IsDirectory && !c2.IsDirectory)
                 return -1;
             else
-                return c1.Name.CompareTo(c2.GetFormattedName());
+                return c1.GetFormattedName().CompareTo(c2.GetFormattedName());
         });
     }
 
