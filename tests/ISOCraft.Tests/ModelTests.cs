@@ -139,8 +139,9 @@ namespace ISOCraft.Tests
             opened.RootDir.Add(new ISOFile(null, "NewDir", true));
             // An image folder that received a file stays removed, and lists and dates it.
             ISOFile deep = Child(Child(src, "Docs"), "Deep");
+            long imageTime = deep.LastModified();
             deep.Add(new ISOFile(new DotNetFile(Write("extra.txt", "extra"))));
-            Assert.Equal(Child(Child(src, "Docs"), "Read Me.txt").LastModified() / 60000, deep.LastModified() / 60000);
+            Assert.Equal(imageTime, deep.LastModified());
             Assert.Equal("Deep,Read Me.txt", Names(Child(src, "Docs")));
             src.Delete(Child(src, "Docs"));
 
