@@ -48,14 +48,14 @@ namespace ISOCraft.Android.Main
         private class ThumbnailTask : Java.Util.LinkedList
         {
             public ViewHolder viewHolder;
-            public ISOFile AndroidFile;
+            public ISOFile file;
             public string tag;
             public bool hasCache;
 
-            public ThumbnailTask(ViewHolder viewHolder, ISOFile AndroidFile, string tag, bool hasCache)
+            public ThumbnailTask(ViewHolder viewHolder, ISOFile file, string tag, bool hasCache)
             {
                 this.viewHolder = viewHolder;
-                this.AndroidFile = AndroidFile;
+                this.file = file;
                 this.tag = tag;
                 this.hasCache = hasCache;
             }
@@ -80,15 +80,15 @@ namespace ISOCraft.Android.Main
         {
             ViewHolder viewHolder = holder as ViewHolder;
 
-            ISOFile AndroidFile = null;
+            ISOFile file = null;
             string tag = null;
             bool hasCache = false;
 
             try
             {
-                AndroidFile = items.ElementAt(position);
+                file = items.ElementAt(position);
 
-                string formattedName = AndroidFile.GetFormattedName();
+                string formattedName = file.GetFormattedName();
                 string extension = FileUtils.GetExtensionFromFileName(formattedName).ToLower();
 
                 // Longer extensions would not fit the badge, so they show none.
@@ -104,14 +104,14 @@ namespace ISOCraft.Android.Main
                 viewHolder.size.Text = "";
                 viewHolder.date.Text = "";
 
-                tag = AndroidFile.Path;
+                tag = file.Path;
                 // The path marks which file this recycled view now shows. Background results check
                 // it and are discarded if the view was rebound meanwhile.
                 viewHolder.thumbnail.Tag = tag;
 
                 // A recycled view may still hold another file's bitmap or tint, so both branches
                 // reset the icon.
-                if (!AndroidFile.IsDirectory)
+                if (!file.IsDirectory)
                 {
                     viewHolder.thumbnail.SetImageBitmap(null);
                 }
@@ -121,7 +121,7 @@ namespace ISOCraft.Android.Main
                     viewHolder.thumbnail.SetColorFilter(null);
                 }
 
-                if (!AndroidFile.IsDirectory)
+                if (!file.IsDirectory)
                 {
                     // The plain tinted icon is set first; a cached thumbnail then replaces it.
                     UpdateFileIcon(viewHolder, extension);
@@ -134,7 +134,7 @@ namespace ISOCraft.Android.Main
             }
 
             // Newest binding goes to the front so the rows just scrolled into view load first.
-            thumbnailTasks.AddFirst(new ThumbnailTask(viewHolder, AndroidFile, tag, hasCache));
+            thumbnailTasks.AddFirst(new ThumbnailTask(viewHolder, file, tag, hasCache));
 
             // At most 15 tasks wait; during a fast scroll the oldest rows, likely already off
             // screen, are dropped. For example, 20 quick binds leave only the last 15.
@@ -152,12 +152,12 @@ namespace ISOCraft.Android.Main
                     if (thumbnailTasks.Size() > 0)
                     {
                         ThumbnailTask thumbnail = ((ThumbnailTask)thumbnailTasks.RemoveFirst());
-                        UpdateAttributes(thumbnail.viewHolder, thumbnail.AndroidFile, thumbnail.tag);
+                        UpdateAttributes(thumbnail.viewHolder, thumbnail.file, thumbnail.tag);
                         // A null tag means binding threw before the path was read. A cached entry,
                         // even a null one, means the icon is already final.
-                        if (!thumbnail.hasCache && thumbnail.tag != null && !thumbnail.AndroidFile.IsDirectory)
+                        if (!thumbnail.hasCache && thumbnail.tag != null && !thumbnail.file.IsDirectory)
                         {
-                            UpdateThumbnail(thumbnail.viewHolder, thumbnail.AndroidFile, thumbnail.tag);
+                            UpdateThumbnail(thumbnail.viewHolder, thumbnail.file, thumbnail.tag);
                         }
                     }
                 }
@@ -248,13 +248,13 @@ namespace ISOCraft.Android.Main
             return color;
         }
 
-        private void UpdateThumbnail(ViewHolder viewHolder, ISOFile AndroidFile, string tag)
+        private void UpdateThumbnail(ViewHolder viewHolder, ISOFile file, string tag)
         {
             Bitmap bitmap = null;
-            string ext = FileUtils.GetExtensionFromFileName(AndroidFile.Name).ToLower();
+            string ext = FileUtils.GetExtensionFromFileName(file.Name).ToLower();
             try
             {
-                bitmap = GetFileThumbnail(AndroidFile);
+                bitmap = GetFileThumbnail(file);
             }
             catch (Exception e)
             {
@@ -293,22 +293,22 @@ namespace ISOCraft.Android.Main
             cache.Clear();
         }
 
-        private Bitmap GetFileThumbnail(ISOFile AndroidFile)
+        private Bitmap GetFileThumbnail(ISOFile file)
         {
-            string path = AndroidFile.Path;
+            string path = file.Path;
             Bitmap bitmap = null;
 
-            string extension = FileUtils.GetExtensionFromFileName(AndroidFile.Name).ToLower();
+            string extension = FileUtils.GetExtensionFromFileName(file.Name).ToLower();
 
             if (Src.Settings.ISOSettings.getInstance().GetShowThumbnails())
             {
                 if (extension.Equals("mp4"))
                 {
-                    bitmap = Image.Thumbnails.GetVideoThumbnail(AndroidFile);
+                    bitmap = Image.Thumbnails.GetVideoThumbnail(file);
                 }
                 else if (extension.Equals("png") || extension.Equals("jpg") || extension.Equals("bmp") || extension.Equals("webp") || extension.Equals("gif"))
                 {
-                    bitmap = Image.Thumbnails.GetImageThumbnail(AndroidFile);
+                    bitmap = Image.Thumbnails.GetImageThumbnail(file);
                 }
             }
 
