@@ -39,7 +39,7 @@ namespace ISOCraft.Model
 
         public ISODisk Disk { get; private set; }
 
-        public IFile androidFile { get; set; }
+        public IFile OutputFile { get; set; }
         public IFile OutputDir { get; set; }
         public String Filename { get; set; }
         [DefaultValue(ISOStatus.NONE)]
@@ -81,7 +81,7 @@ namespace ISOCraft.Model
         /// Counts entries before adding any, so FilesToImport is final when the first progress
         /// event fires.
         /// </summary>
-        public void ImportFiles(IFile[] androidFiles, ISOFile CurrDir)
+        public void ImportFiles(IFile[] files, ISOFile CurrDir)
         {
             this.stop = false;
             FilesImported = 0;
@@ -92,12 +92,12 @@ namespace ISOCraft.Model
             }
 
             FilesToImport = 0;
-            for (int i = 0; i < androidFiles.Length; i++)
+            for (int i = 0; i < files.Length; i++)
             {
-                FilesToImport = FilesToImport + GetFiles(androidFiles[i]);
+                FilesToImport = FilesToImport + GetFiles(files[i]);
             }
 
-            ImportFiles(CurrDir, androidFiles);
+            ImportFiles(CurrDir, files);
 
             this.stop = true;
             this.Status = ISOStatus.IMPORT_FINISHED;
@@ -202,7 +202,7 @@ namespace ISOCraft.Model
                 //Stage
                 StageFiles(builder, Disk.RootDir, "");
 
-                outputISO = androidFile.GetOutputStream(WRITE_BUFFER_SIZE);
+                outputISO = OutputFile.GetOutputStream(WRITE_BUFFER_SIZE);
                 builder.Build(outputISO);
 
                 outputISO.Flush();
@@ -211,7 +211,7 @@ namespace ISOCraft.Model
                 if (this.stop)
                 {
                     outputISO.Close();
-                    androidFile.Delete();
+                    OutputFile.Delete();
                 }
             }
             catch (Exception e)
@@ -246,7 +246,7 @@ namespace ISOCraft.Model
 
         private void SetOutputFile()
         {
-            androidFile = OutputDir.CreateFile(Filename);
+            OutputFile = OutputDir.CreateFile(Filename);
         }
 
         /// <summary>

@@ -54,7 +54,7 @@ namespace ISOCraft.Tests
             disk.VolumeLabel ??= "DISK";
             setup?.Invoke(creator);
             creator.ExportImage(joliet);
-            return File.Exists(Path.Combine(tmp, "out", name)) ? ISODisk.Open(creator.androidFile, joliet) : null;
+            return File.Exists(Path.Combine(tmp, "out", name)) ? ISODisk.Open(creator.OutputFile, joliet) : null;
         }
 
         private ISODisk NewDiskWithTree()

@@ -464,7 +464,7 @@ public class ISOCraftActivity : AppCompatActivity
                         // The written file is renamed before it is reopened with OnOpenISO, so the
                         // view shows the saved image.
                         RenameFile();
-                        OnOpenISO(creator.androidFile);
+                        OnOpenISO(creator.OutputFile);
                     }
                     else
                     {
@@ -522,7 +522,7 @@ public class ISOCraftActivity : AppCompatActivity
             existingFile.Delete();
         }
 
-        creator.androidFile.RenameTo(disk.Filename);
+        creator.OutputFile.RenameTo(disk.Filename);
     }
 
     /// <summary>
