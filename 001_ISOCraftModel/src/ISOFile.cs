@@ -184,11 +184,10 @@ namespace ISOCraft.Model
             // An image directory that receives a child becomes New and re-adds itself to its
             // parent, so it is kept among the added children. This repeats upward until a New
             // ancestor is reached, at the latest the root.
-            ISOFile CurrDir = this;
-            if (CurrDir != null && CurrDir.ActionType == ActionTypes.Existing)
+            if (this.ActionType == ActionTypes.Existing)
             {
-                CurrDir.ActionType = ActionTypes.New;
-                CurrDir.Parent.Add(CurrDir);
+                this.ActionType = ActionTypes.New;
+                this.Parent.Add(this);
             }
         }
 

@@ -151,7 +151,7 @@ namespace ISOCraft.Android.Main
                     // Runnables whose tasks were dropped find the deque empty and do nothing.
                     if (thumbnailTasks.Size() > 0)
                     {
-                        ThumbnailTask thumbnail = ((ThumbnailTask)thumbnailTasks.RemoveFirst());
+                        ThumbnailTask thumbnail = (ThumbnailTask)thumbnailTasks.RemoveFirst();
                         UpdateAttributes(thumbnail.viewHolder, thumbnail.file, thumbnail.tag);
                         // A null tag means binding threw before the path was read. A cached entry,
                         // even a null one, means the icon is already final.
@@ -244,8 +244,7 @@ namespace ISOCraft.Android.Main
             {
                 sb.Append(hash[i].ToString("X2"));
             }
-            Color color = Color.ParseColor("#" + sb.ToString().Substring(0, 6));
-            return color;
+            return Color.ParseColor("#" + sb.ToString().Substring(0, 6));
         }
 
         private void UpdateThumbnail(ViewHolder viewHolder, ISOFile file, string tag)

@@ -660,7 +660,6 @@ public class ISOCraftActivity : AppCompatActivity
         if (ifile == null)
             return;
 
-        string path = ifile.Path;
         CurrDir.Delete(ifile);
 
         if (fileItemList.Contains(ifile))
