@@ -276,7 +276,7 @@ namespace ISOCraft.Model
                         filename = Disk.FilesToRename[isoFile.Path];
                     }
 
-                    dirPath = currDirPath + "\\" + filename;
+                    dirPath = currDirPath + ISODisk.DirectorySeparator + filename;
 
                     builder.AddDirectory(dirPath);
                 }
@@ -299,7 +299,7 @@ namespace ISOCraft.Model
                 }
                 if (!currDirPath.Equals(""))
                 {
-                    fileName = currDirPath + "\\" + fileName;
+                    fileName = currDirPath + ISODisk.DirectorySeparator + fileName;
                 }
 
                 bool done = false;

@@ -1204,7 +1204,7 @@ public class ISOCraftActivity : AppCompatActivity
         for (ISOFile dir = CurrDir; dir != null; dir = dir.Parent)
         {
             if (!path.ToString().Equals("") && dir != disk.RootDir)
-                path.Insert(0, "\\");
+                path.Insert(0, ISODisk.DirectorySeparator);
             path.Insert(0, dir.GetFormattedName());
         }
 
